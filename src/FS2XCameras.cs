@@ -158,7 +158,7 @@ namespace FS2XCameras
                 {
                     case EnumWorkingMode.CAM:
                         ret = _camera.SetTriggerMode(EnumTriggerMode.Software);
-                        ret = _camera.SetTriggerActivation(EnumTriggerActivation.Rising);
+                        ret &= _camera.SetTriggerActivation(EnumTriggerActivation.Rising);
                         break;
                     case EnumWorkingMode.SCAN:
                         ret = _camera.SetTriggerMode(EnumTriggerMode.Off);
@@ -294,7 +294,8 @@ namespace FS2XCameras
                 _camera.OpenCamera(parms);
                 // Opening also applies the stored working mode to both the camera and the MCU. Any
                 // failure closes both devices before the exception is rethrown.
-                SetWorkingMode(_workingMode);
+                if (!SetWorkingMode(_workingMode))
+                    throw new Exception(ResultErrorMessage.Invoke(EnumResultErrorCode.SwitchModuleErr));
             }
             catch (Exception ex)
             {
@@ -323,65 +324,71 @@ namespace FS2XCameras
                 throw new Exception(ResultErrorMessage.Invoke(EnumResultErrorCode.PARAM_ERROR));
 
             // This flag guards against a second start while one is in progress. It is cleared when
-            // start finishes, when the MCU reports a normal measure completion, or when grabbing
-            // is stopped.
+            // start finishes or fails, when the MCU reports a normal measure completion, or when
+            // grabbing is stopped.
             if (grabFlag)
             {
                 return;
             }
 
             grabFlag = true;
-            if (_workingMode == EnumWorkingMode.CAM)
+            try
             {
-                if (limitMaxFrameRate && Info.PixelSize != 0)
+                if (_workingMode == EnumWorkingMode.CAM)
                 {
-                    // The move speed is MaxSpeed*Pitch/200, so the frame rate is capped so that
-                    // one pixel-size step (times binning) fits that speed. For example, MaxSpeed
-                    // 1000 and Pitch 2 give a speed of 10, and pixel size 5 with binning 1 caps
-                    // the rate at 2000 fps.
-                    var movespeed = Info.MaxSpeed * Info.Pitch / 200.0F;
-                    var maxFrameRate = movespeed * 1000 / (Info.PixelSize * sampleBinning);
-                    frameRate = Math.Min(maxFrameRate, frameRate);
-                }
-                // One extra line is requested for this sensor type.
-                if (_camera.Info.SensorType == EnumSensorType.Office)//近红外增加一行数据用于消除轻微漂移
-                {
-                    lines++;
-                }
-                // The grab parameters are sent to the MCU before the camera starts, so the MCU
-                // knows the frame rate and line count before the measure command.
-                var ret = Task.Run(() => _singlechip.SendGrabParams(new Singlechips.Entities.StructGrabParams()
-                {
-                    AcquisitionFrameRate = frameRate,
-                    SpatialPixel = lines,
-                    SpatialBinning = (byte)sampleBinning
-                })).GetAwaiter().GetResult();
-                if (!ret)
-                {
-                    grabFlag = false;           /* 出问题!未执行到能调用开始采图下发指令, 否则需自己在读帧线程中停图*/ 
-                    throw new Exception(ResultErrorMessage.Invoke(EnumResultErrorCode.Fail));
-                }
+                    if (limitMaxFrameRate && Info.PixelSize != 0)
+                    {
+                        // The move speed is MaxSpeed*Pitch/200, so the frame rate is capped so that
+                        // one pixel-size step (times binning) fits that speed. For example, MaxSpeed
+                        // 1000 and Pitch 2 give a speed of 10, and pixel size 5 with binning 1 caps
+                        // the rate at 2000 fps.
+                        var movespeed = Info.MaxSpeed * Info.Pitch / 200.0F;
+                        var maxFrameRate = movespeed * 1000 / (Info.PixelSize * sampleBinning);
+                        frameRate = Math.Min(maxFrameRate, frameRate);
+                    }
+                    // One extra line is requested for this sensor type.
+                    if (_camera.Info.SensorType == EnumSensorType.Office)//近红外增加一行数据用于消除轻微漂移
+                    {
+                        lines++;
+                    }
+                    // The grab parameters are sent to the MCU before the camera starts, so the MCU
+                    // knows the frame rate and line count before the measure command.
+                    var ret = Task.Run(() => _singlechip.SendGrabParams(new Singlechips.Entities.StructGrabParams()
+                    {
+                        AcquisitionFrameRate = frameRate,
+                        SpatialPixel = lines,
+                        SpatialBinning = (byte)sampleBinning
+                    })).GetAwaiter().GetResult();
+                    if (!ret)
+                    {
+                        grabFlag = false;           /* 出问题!未执行到能调用开始采图下发指令, 否则需自己在读帧线程中停图*/ 
+                        throw new Exception(ResultErrorMessage.Invoke(EnumResultErrorCode.Fail));
+                    }
 
-                _camera.SetAcquisitionFrameRate(frameRate);
+                    _camera.SetAcquisitionFrameRate(frameRate);
 
-                _camera.StartGrab();
+                    _camera.StartGrab();
 
-                // The MCU is stopped first and then told to measure, after the camera is already
-                // grabbing, so no motor-triggered frames are missed.
-                ret = Task.Run(() => _singlechip.SendStop()).GetAwaiter().GetResult();
-                ret = ret && Task.Run(() => _singlechip.SendMeasure()).GetAwaiter().GetResult();
-                if (!ret)
+                    // The MCU is stopped first and then told to measure, after the camera is already
+                    // grabbing, so no motor-triggered frames are missed.
+                    ret = Task.Run(() => _singlechip.SendStop()).GetAwaiter().GetResult();
+                    ret = ret && Task.Run(() => _singlechip.SendMeasure()).GetAwaiter().GetResult();
+                    if (!ret)
+                    {
+                        _camera.StopGrab();
+                        grabFlag = false;
+                        throw new Exception(ResultErrorMessage.Invoke(EnumResultErrorCode.SwitchModuleErr));
+                    }
+                }
+                else if (_workingMode == EnumWorkingMode.SCAN)
                 {
-                    grabFlag = false;
-                    throw new Exception(ResultErrorMessage.Invoke(EnumResultErrorCode.SwitchModuleErr));
+                    _camera.StartGrab();
                 }
             }
-            else if (_workingMode == EnumWorkingMode.SCAN)
+            finally
             {
-                _camera.StartGrab();
+                grabFlag = false;
             }
-
-            grabFlag = false;
 
         }
 
@@ -444,78 +451,87 @@ namespace FS2XCameras
 
                 var orgExposureTime = _camera.GetExposureTime();
                 var orgTriggerMode = _camera.GetTriggerMode();
+                var orgFrameRate = _camera.GetAcquisitionFrameRate();
 
-                _camera.SetTriggerMode(EnumTriggerMode.Off);
-                _camera.StartGrab();
-                var needAdjust = false;
-                do
+                try
                 {
-                    _camera.SetExposureTime(exposureTime);
-                    _camera.SetAcquisitionFrameRate(_camera.GetAcquisitionFrameRate().Max);
-                    // The queue is replaced after each exposure change, so frames captured under
-                    // the previous exposure are dropped and do not count toward this round.
-                    _grabDataQueue = new ConcurrentQueue<GrabData>();
-                    var maxSingals = new List<ushort>();
-                    while (true)
+                    _camera.SetTriggerMode(EnumTriggerMode.Off);
+                    _camera.StartGrab();
+                    var needAdjust = false;
+                    do
                     {
-                        if (_grabDataQueue.TryDequeue(out GrabData grabData))
+                        _camera.SetExposureTime(exposureTime);
+                        _camera.SetAcquisitionFrameRate(_camera.GetAcquisitionFrameRate().Max);
+                        // The queue is replaced after each exposure change, so frames captured under
+                        // the previous exposure are dropped and do not count toward this round.
+                        _grabDataQueue = new ConcurrentQueue<GrabData>();
+                        var maxSingals = new List<ushort>();
+                        while (true)
                         {
-                            var samplesMaxSignal = GetSamplesMaxSignal(grabData);
-                            // Only the brightest 40% of samples in each frame are kept. For 640
-                            // samples that is 256 values per frame, so grabLines=10 needs 2560
-                            // values before the round ends.
-                            var topCount = (int)(samplesMaxSignal.Length * 0.4);//每行统计40%的像元
-                            maxSingals.AddRange(samplesMaxSignal.AsParallel().OrderByDescending(i => i).Take(topCount));//每行统计该行最亮的40%像元
-                            // A frame with fewer than 3 samples gives topCount 0, which makes this
-                            // true at once, so the round ends after one frame.
-                            if (maxSingals.Count >= topCount * grabLines)//当前行数
+                            if (_grabDataQueue.TryDequeue(out GrabData grabData))
+                            {
+                                var samplesMaxSignal = GetSamplesMaxSignal(grabData);
+                                // Only the brightest 40% of samples in each frame are kept. For 640
+                                // samples that is 256 values per frame, so grabLines=10 needs 2560
+                                // values before the round ends.
+                                var topCount = (int)(samplesMaxSignal.Length * 0.4);//每行统计40%的像元
+                                maxSingals.AddRange(samplesMaxSignal.AsParallel().OrderByDescending(i => i).Take(topCount));//每行统计该行最亮的40%像元
+                                // A frame with fewer than 3 samples gives topCount 0, which makes this
+                                // true at once, so the round ends after one frame.
+                                if (maxSingals.Count >= topCount * grabLines)//当前行数
+                                {
+                                    break;
+                                }
+                            }
+                            else
+                            {
+                                Thread.Sleep(10);
+                            }
+                            // The timeout covers the whole auto exposure call, not one round. Once it
+                            // is spent, the round ends with whatever values it has gathered.
+                            if (stopwatch.ElapsedMilliseconds > timeout)//超时
                             {
                                 break;
                             }
                         }
-                        else
+                        if (maxSingals.Count > 0)
                         {
-                            Thread.Sleep(10);
+
+                            // The result is the mean of the top half of the collected values. If only
+                            // one value was collected, Take(0) is empty and Average throws.
+                            var maxSingalAverage = maxSingals.AsParallel().OrderByDescending(i => i).Take((int)(maxSingals.Count * 0.5)/*取信号排序前一半的平均值*/).Average(i => i);
+                            // The floor at the tolerance keeps the division above it away from zero
+                            // when the scene is dark.
+                            maxSingalAverage = Math.Max(maxSingalAverage, targetSignalTolerance);//防止除0
+
+                            var ratio = 1.0f;
+                            // The exposure is scaled in proportion to how far the signal is from the
+                            // target. For example, 500 µs at a mean of 1000 against a target of 3276
+                            // becomes about 1638 µs.
+                            var value = exposureTime * targetSignal / maxSingalAverage * ratio;
+                            exposureTime = (float)value;
+                            // Adjustment stops once the signal is within tolerance, or once the new
+                            // exposure leaves the open range between the camera minimum and
+                            // maxExposureTime.
+                            needAdjust = (exposureTime > orgExposureTime.Min && exposureTime < maxExposureTime && Math.Abs(targetSignal - maxSingalAverage) > targetSignalTolerance);
                         }
-                        // The timeout covers the whole auto exposure call, not one round. Once it
-                        // is spent, the round ends with whatever values it has gathered.
-                        if (stopwatch.ElapsedMilliseconds > timeout)//超时
-                        {
-                            break;
-                        }
-                    }
-                    if (maxSingals.Count > 0)
-                    {
+                    } while (needAdjust && stopwatch.ElapsedMilliseconds < timeout);
 
-                        // The result is the mean of the top half of the collected values. If only
-                        // one value was collected, Take(0) is empty and Average throws.
-                        var maxSingalAverage = maxSingals.AsParallel().OrderByDescending(i => i).Take((int)(maxSingals.Count * 0.5)/*取信号排序前一半的平均值*/).Average(i => i);
-                        // The floor at the tolerance keeps the division above it away from zero
-                        // when the scene is dark.
-                        maxSingalAverage = Math.Max(maxSingalAverage, targetSignalTolerance);//防止除0
-
-                        var ratio = 1.0f;
-                        // The exposure is scaled in proportion to how far the signal is from the
-                        // target. For example, 500 µs at a mean of 1000 against a target of 3276
-                        // becomes about 1638 µs.
-                        var value = exposureTime * targetSignal / maxSingalAverage * ratio;
-                        exposureTime = (float)value;
-                        // Adjustment stops once the signal is within tolerance, or once the new
-                        // exposure leaves the open range between the camera minimum and
-                        // maxExposureTime.
-                        needAdjust = (exposureTime > orgExposureTime.Min && exposureTime < maxExposureTime && Math.Abs(targetSignal - maxSingalAverage) > targetSignalTolerance);
-                    }
-                } while (needAdjust && stopwatch.ElapsedMilliseconds < timeout);
-
-                // The result is clamped to the range from the camera minimum to maxExposureTime.
-                // The camera itself is then put back to its original exposure and trigger mode, so
-                // the caller has to apply the returned value.
-                exposureTime = Math.Max(Math.Min(exposureTime, maxExposureTime), orgExposureTime.Min);
-                _camera.StopGrab();
-                _camera.SetTriggerMode(orgTriggerMode.Value);
-                _camera.SetExposureTime(orgExposureTime.Value);
-                stopwatch.Stop();
-                _calcAutoExposure = false;
+                    // The result is clamped to the range from the camera minimum to maxExposureTime.
+                    // The camera itself is then put back to its original exposure, frame rate and
+                    // trigger mode, even when a step fails, so the caller has to apply the returned
+                    // value.
+                    exposureTime = Math.Max(Math.Min(exposureTime, maxExposureTime), orgExposureTime.Min);
+                }
+                finally
+                {
+                    _camera.StopGrab();
+                    _camera.SetTriggerMode(orgTriggerMode.Value);
+                    _camera.SetExposureTime(orgExposureTime.Value);
+                    _camera.SetAcquisitionFrameRate(orgFrameRate.Value);
+                    stopwatch.Stop();
+                    _calcAutoExposure = false;
+                }
                 return true;
 
             }

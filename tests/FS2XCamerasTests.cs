@@ -260,6 +260,20 @@ namespace FS2XCameras.Tests
         }
 
         [Fact]
+        public void AutoExposure_RestoresTheCameraWhenItThrows()
+        {
+            // Four samples and one line gather a single value, whose top half is empty.
+            var camera = Open(Plug(setup: u => u.WaveLength.Pixels = 4));
+            camera.SetExposureTime(30);
+
+            Assert.ThrowsAny<Exception>(() => camera.AutoExposure(out _, grabLines: 1));
+
+            Assert.False(camera.IsGrab);
+            Assert.Equal(30, camera.GetExposureTime().Value);
+            Assert.Equal(3, Grab(camera, () => camera.StartGrab(200, 3, 1)).Count);
+        }
+
+        [Fact]
         public void WorkingMode_IsSetOnAndReadFromTheBoard()
         {
             var unit = Plug(setup: u => u.MotorMode = EnumMotorMode.Scan);
