@@ -445,9 +445,9 @@ namespace FS2XCameras
                 // The full-scale signal is 2 to the power of the pixel format enum value. For
                 // example, a value of 12 gives 4096, so a 0.8 target is about 3276 and a 0.1
                 // tolerance is about 409.6.
-                var sampleBinning = Math.Pow(2, (int)_camera.GetPixelFormat().Value);
-                var targetSignal = (ushort)(sampleBinning * targetSignalRatio * singalRatioScale);
-                var targetSignalTolerance = sampleBinning * targetSignalToleranceRatio * singalRatioScale;
+                var fullScaleSignal = Math.Pow(2, (int)_camera.GetPixelFormat().Value);
+                var targetSignal = (ushort)(fullScaleSignal * targetSignalRatio * singalRatioScale);
+                var targetSignalTolerance = fullScaleSignal * targetSignalToleranceRatio * singalRatioScale;
 
                 var orgExposureTime = _camera.GetExposureTime();
                 var orgTriggerMode = _camera.GetTriggerMode();
