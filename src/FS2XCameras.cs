@@ -1022,8 +1022,7 @@ namespace FS2XCameras
                 info.Pitch = readCBret.Value.Pitch;
                 info.PixelSize = readWLret.Value.PixelSize;
 
-                var s = readWLret.Value;
-                Enum.TryParse<EnumSensorType>(s.SensorType.ToString(), out EnumSensorType sensorType);
+                Enum.TryParse<EnumSensorType>(readWLret.Value.SensorType.ToString(), out EnumSensorType sensorType);
                 info.SensorSN = CmdHelper.Bytes2String(readWLret.Value.SensorSN);
                 info.SensorType = sensorType;
                 var figSpecInf = new FigSpecInf
@@ -1079,8 +1078,7 @@ namespace FS2XCameras
                 singlechip.Close();
                 throw ex;
             }
-            var fsCamera = new FS2XCamera(workingMode, info, singlechip, camera);
-            return fsCamera;
+            return new FS2XCamera(workingMode, info, singlechip, camera);
 
         }
     }
